@@ -85,7 +85,7 @@ namespace MITEVEX.Utility
             }
             catch (Exception ex)
             {
-                log.Log(LogLevel.Warn, "Couldnot delete folder " + ex.Message);
+                log.Log(LogLevel.Warning, "Couldnot delete folder " + ex.Message);
             }
         }
 

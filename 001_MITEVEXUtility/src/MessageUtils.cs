@@ -21,14 +21,14 @@ namespace MITEVEX.Utility
             // Materialized once so Count and the per-chunk checksums are not recomputed for every
             // envelope.
             var responseChunks = GetResponseChunks(data).ToList();
-            log.Log(LogLevel.INFO, String.Format("data = {0}, eventName = {1}", data, eventName));
+            log.Log(LogLevel.Info, String.Format("data = {0}, eventName = {1}", data, eventName));
             return responseChunks.Select((t, i) => new { type = eventName, data = t["data"], sequenceNum = i, totalChunkNumber = responseChunks.Count, checksum = t["checksum"] }).Cast<object>().ToList();
         }
 
         public static IEnumerable<Dictionary<string, string>> GetResponseChunks(string data)
         {
             var chunkedData = ChunkData(data);
-            log.Log(LogLevel.INFO, String.Format("data = {0}", data));
+            log.Log(LogLevel.Info, String.Format("data = {0}", data));
             return chunkedData.Select(dataChunk => new Dictionary<string, string> { { "data", dataChunk }, { "checksum", GetMd5Hash(dataChunk) } });                
         }
         
@@ -38,7 +38,7 @@ namespace MITEVEX.Utility
         /// </summary>
         public static List<string> ChunkData(string data)
         {
-            log.Log(LogLevel.INFO, "Entered Method");
+            log.Log(LogLevel.Info, "Entered Method");
             const int chunkSize = 100000;
             var chunkedData = new List<string>();
             for (var i = 0; i < data.Length; i += chunkSize)
@@ -53,15 +53,15 @@ namespace MITEVEX.Utility
                     chunkedData.Add(data.Substring(i));
                 }
             }
-            log.Log(LogLevel.INFO, String.Format("data = {0}", data));
-            log.Log(LogLevel.INFO, "Exited Method");          
+            log.Log(LogLevel.Info, String.Format("data = {0}", data));
+            log.Log(LogLevel.Info, "Exited Method");          
             return chunkedData;
         }
 
-        public static string GetMd5Hash(string chunk)
+        public static string GetMd5Hash(this string chunk)
         {
 
-            log.Log(LogLevel.INFO, "Entered Method");
+            log.Log(LogLevel.Info, "Entered Method");
             // Hashes the UTF-8 bytes, so a receiver must encode the same way to match.
             var byteArray = MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(chunk));    
             var hashValue = new StringBuilder();
@@ -70,8 +70,8 @@ namespace MITEVEX.Utility
                 // Two lowercase hex digits per byte give a 32-character string.
                 hashValue.Append(aByte.ToString("x2"));
             }
-            log.Log(LogLevel.INFO, String.Format("chunk = {0}", chunk));
-            log.Log(LogLevel.INFO, "Exited Method");
+            log.Log(LogLevel.Info, String.Format("chunk = {0}", chunk));
+            log.Log(LogLevel.Info, "Exited Method");
             return hashValue.ToString();
         }    
     }

@@ -9,6 +9,7 @@ namespace Logging
         Info,
         Warning,
         Error,
-        Fatal
+        Fatal,
+        Trace
     }
 }

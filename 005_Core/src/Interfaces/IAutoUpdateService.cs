@@ -1,0 +1,7 @@
+namespace Core.Interfaces
+{
+    public interface IAutoUpdateService
+    {
+        void AutoUpdateCoreModule(string moduledir, string tempfolder);
+    }
+}

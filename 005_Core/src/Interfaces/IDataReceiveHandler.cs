@@ -1,0 +1,9 @@
+using Core.Models;
+
+namespace Core.Interfaces
+{
+    public interface IDataReceiveHandler
+    {
+        bool ProcessData(ModuleInfo inputinfo);
+    }
+}

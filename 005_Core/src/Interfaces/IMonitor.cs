@@ -1,0 +1,7 @@
+namespace Core.Interfaces
+{
+    public interface IMonitor
+    {
+        void StartMonitoring();
+    }
+}

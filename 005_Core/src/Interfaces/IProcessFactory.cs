@@ -1,0 +1,9 @@
+using System.Diagnostics;
+
+namespace Core.Interfaces
+{
+    public interface IProcessFactory
+    {
+        IProcessService Create(ProcessStartInfo info);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Core.Interfaces
+{
+    public interface IRegistryWatcherService : IDisposable
+    {
+        bool Start(string watcherquery, Action registrychangecallback);
+    }
+}

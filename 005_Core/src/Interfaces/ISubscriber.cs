@@ -1,0 +1,11 @@
+using System;
+
+namespace Core.Interfaces
+{
+    public interface ISubscriber
+    {
+        void Subscribe<T>(string eventname, Action<T> callback);
+
+        void UnSubscribe<T>(string eventname, Action<T> callback);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Core.Interfaces
+{
+    public interface ITaskSchedulerService
+    {
+        bool Createtask(string taskname, string taskxmlsettings);
+
+        bool DeleteTask(string taskname);
+    }
+}

@@ -1,0 +1,9 @@
+namespace Core.Interfaces
+{
+    public interface IUserService
+    {
+        bool IsUserAdmin();
+
+        bool CanNonAdminElevate();
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace Core.Interfaces
+{
+    public interface IWebClient : IDisposable
+    {
+        byte[] DownloadData(string address);
+
+        byte[] UploadData(string address, byte[] data);
+
+        void DownloadFile(string address, string fileName);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Core.Interfaces
+{
+    public interface IWebClientFactory
+    {
+        IWebClient Create();
+    }
+}

@@ -1,0 +1,9 @@
+namespace Core.Models
+{
+    public enum DeviceConnectStatus
+    {
+        NotKnown,
+        Connected,
+        NotConnected
+    }
+}
