@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
+using Core.Engine;
 using Core.Interfaces;
 using Core.Models;
 using Core.Services;
@@ -121,6 +123,9 @@ namespace Core.BootStrapper
             _container.RegisterInstance<IAssemblyResolver>(_assemblyResolver);
             _container.RegisterInstance<ILogger>(LoggerManager.GetLogger(typeof(TModuleController).ToString()));
             _container.RegisterInstance<IContainer>(_container);            
+            // Code without the container, such as EventDataReceiver's one-argument constructor,
+            // finds the module's event aggregator here.
+            ServiceLocator.RegisterInstance<ISubscriber>(_container.Resolve<ISubscriber>());
         }
 
         private void RunContainers()
@@ -159,8 +164,14 @@ namespace Core.BootStrapper
                     {
                         try
                         {
+                            // Polled, since WaitForExit on a process that is not this one's
+                            // child returns at once under Mono.
                             Process parentproc = Process.GetProcessById(procid);
-                            parentproc.WaitForExit();
+                            while (!parentproc.HasExited)
+                            {
+                                Thread.Sleep(500);
+                            }
+
                             // Parent exit, or a missing parent, tears the module down and exits
                             // the process.
                             Dispose();

@@ -198,9 +198,10 @@ namespace Core.Concrete
             {
                 ModuleInfo info = new ModuleInfo();
                 info.Attributes.Add("ActionName", "GetDeviceStatus");
-                // The current connection state is sent to the new process right after it starts.
-                // Its reply comes back through the "getdevicestatus" event.
-                info.Attributes.Add("Data", JsonConvert.SerializeObject(new { Data = this.IsDeviceconnected == DeviceConnectStatus.Connected }));
+                // The current connection state is sent to the new process right after it starts,
+                // under the parameter name of ModuleController.GetDeviceStatus. Its reply comes
+                // back through the "getdevicestatus" event.
+                info.Attributes.Add("Data", JsonConvert.SerializeObject(new { coredevicestatus = this.IsDeviceconnected == DeviceConnectStatus.Connected }));
 
                 commLayer.WriteOutput(info);
             }

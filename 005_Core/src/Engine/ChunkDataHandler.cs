@@ -86,7 +86,8 @@ namespace Core.Engine
                 }
 
                 // If it is chunked data then process only then merge all chunks and send data if it is not chunked data then initinfo will be null
-                ChunkInfo chunkinfo = JsonConvert.DeserializeObject<ChunkInfo>(info.Attributes.Get("ChunkInfo"));
+                string strchunkinfo = info.Attributes.Get("ChunkInfo");
+                ChunkInfo chunkinfo = strchunkinfo == null ? null : JsonConvert.DeserializeObject<ChunkInfo>(strchunkinfo);
 
                 // if data is not null then only we need to process chunk data, other wise no need to process it
                 string strdata = info.GetData();
