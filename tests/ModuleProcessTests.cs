@@ -185,6 +185,9 @@ namespace Tests
 
             Assert.Equal(hostthread, ranon);
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, ranon);
+
+            // Under Mono a close that comes while the form is still loading is lost.
+            Thread.Sleep(1000);
             ((IHost)uithread).Stop();
             Assert.True(host.Join(10000));
         }
