@@ -164,8 +164,8 @@ namespace Core.BootStrapper
                     {
                         try
                         {
-                            // Polled, since WaitForExit on a process that is not this one's
-                            // child returns at once under Mono.
+                            // Polled, since under Mono WaitForExit on a process that is not this
+                            // one's child does not follow its exit: it can return at once.
                             Process parentproc = Process.GetProcessById(procid);
                             while (!parentproc.HasExited)
                             {
