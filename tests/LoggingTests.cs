@@ -23,6 +23,15 @@ namespace Tests
             logger.Log(LogLevel.Info, "first line\r\nsecond line");
             logger.Log(LogLevel.Trace, "traced");
             logger.LogException(new Exception("outer", new InvalidOperationException("inner")));
+            new StaticallyLogged();
+        }
+
+        private class StaticallyLogged
+        {
+            static StaticallyLogged()
+            {
+                LoggerManager.GetLogger("LoggingTests").Log(LogLevel.Info, "from a static constructor");
+            }
         }
     }
 
@@ -48,6 +57,9 @@ namespace Tests
             string message = lines.Single(line => line.Contains("first line"));
             Assert.Contains(" INFO LoggingTests WriteMessages NA \"first line\\r\\nsecond line\"", message);
             Assert.Contains(lines, line => line.EndsWith(" INFO LoggingTests WriteMessages NA \"traced\""));
+
+            // Under Mono, "new" runs a static constructor below a runtime wrapper frame.
+            Assert.Contains(lines, line => line.EndsWith(" INFO LoggingTests .cctor NA \"from a static constructor\"") && line.IndexOf(" INFO ") == line.LastIndexOf(" INFO "));
 
             string exception = lines.Single(line => line.Contains("Exception Message : outer"));
             Assert.Contains(" ERROR LoggingTests ", exception);

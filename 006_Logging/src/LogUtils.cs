@@ -33,7 +33,7 @@ namespace Logging
         {
             var method = frame.GetMethod();
             // Throws if the method has no declaring type; callers only use this through
-            // FirstOrDefault, so such a frame ends the lookup with an exception.
+            // FirstOrDefault, so such a frame ends the lookup, and GetApiName gives "NA".
             return method.DeclaringType.Name == "ModuleLoader" && method.IsPublic;
         }
 
@@ -53,29 +53,38 @@ namespace Logging
         /// <summary>
         /// Search order sets priority: a public controller method wins over a constructor, which
         /// wins over a public loader method. The first matching frame in stack order is used.
+        /// A frame the lookup cannot read yields "NA": Mono's runtime wrapper frames have no
+        /// method, or one declared on System.Object, which has no base type.
         /// </summary>
         public static string GetApiName(LoggingEvent loggingEvent)
         {
-            var frames = GetFrames(loggingEvent.ExceptionObject);
-            var stackFrame = frames.FirstOrDefault(IsModuleController);
-            if (stackFrame != null)
+            try
             {
-                return stackFrame.GetMethod().Name;
-            }
+                var frames = GetFrames(loggingEvent.ExceptionObject);
+                var stackFrame = frames.FirstOrDefault(IsModuleController);
+                if (stackFrame != null)
+                {
+                    return stackFrame.GetMethod().Name;
+                }
 
-            stackFrame = frames.FirstOrDefault(IsObjectCreate);
-            if (stackFrame != null)
+                stackFrame = frames.FirstOrDefault(IsObjectCreate);
+                if (stackFrame != null)
+                {
+                    return "Instantiate";
+                }
+
+                stackFrame = frames.FirstOrDefault(IsModuleLoaderApi);
+                if (stackFrame != null)
+                {
+                    return stackFrame.GetMethod().Name;
+                }
+
+                return "NA";
+            }
+            catch (Exception)
             {
-                return "Instantiate";
+                return "NA";
             }
-
-            stackFrame = frames.FirstOrDefault(IsModuleLoaderApi);
-            if (stackFrame != null)
-            {
-                return stackFrame.GetMethod().Name;
-            }
-
-            return "NA";
         }
 
         public static string GetExceptionMessage(LoggingEvent loggingEvent)
