@@ -207,7 +207,9 @@ namespace MITEVEX.Utility
                 store.Open(OpenFlags.ReadWrite);
                 if (isCreated)
                 {
-                    foreach (X509Certificate2 cert in store.Certificates)
+                    // A copy: under Mono, store.Certificates is the store's live list, which
+                    // Remove would change under the loop; .NET Framework hands out a copy.
+                    foreach (X509Certificate2 cert in new X509Certificate2Collection(store.Certificates))
                     {
                         if (cert.Subject.Equals("C=US, O=Draveria Inc, CN=MITEVEX3.1 Root CA"))
                         {
