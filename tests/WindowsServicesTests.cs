@@ -84,6 +84,11 @@ namespace Tests
                 Assert.True(isinstalled);
                 Assert.Null(DirectoryUtils.GetInstalledLocation(name, out isinstalled));
                 Assert.False(isinstalled);
+
+                using (IRegistryKey uninstall = new SystemRegistryFactory().Create(@"Computer\HKEY_LOCAL_MACHINE\" + Uninstall))
+                {
+                    Assert.Null(uninstall.OpenSubKey("Missing" + Guid.NewGuid()));
+                }
             }
             finally
             {
@@ -187,7 +192,7 @@ namespace Tests
                 File.WriteAllText(templog, "<log4net />");
             }
 
-            using (Process cleanup = Process.Start(new ProcessStartInfo(exe, "--all") { UseShellExecute = false }))
+            using (Process cleanup = Process.Start(new ProcessStartInfo(exe, "--certificate --all") { UseShellExecute = false }))
             {
                 Assert.True(cleanup.WaitForExit(60000));
             }

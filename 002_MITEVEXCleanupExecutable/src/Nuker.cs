@@ -100,7 +100,7 @@ namespace MITEVEXCleanupExecutable
       static void RemoveCertificates()
       {
          // This method has no catch of its own. A failure here ends the certificate block in Main,
-         // and CleanupUserProfie is then skipped.
+         // after CleanupUserProfie has run.
          if (!string.IsNullOrEmpty(productdir))
          {
             string openssldirectory = Path.Combine(new[] { productdir, "WindowsService", "openssl", "cert" });
@@ -256,10 +256,10 @@ namespace MITEVEXCleanupExecutable
             return;
 
          var arguments = new List<string>(args);
-         // A second argument overrides the install directory; otherwise it is read from
-         // install_dir.txt beside this executable. The first argument only has to be present, and
-         // the flags may appear anywhere, including in that second position.
-         productdir = args.Length > 1 ? args[1] : GetInstallDir();
+         // An argument after the first that is not a flag overrides the install directory;
+         // otherwise it is read from install_dir.txt beside this executable. The first argument
+         // only has to be present, and the flags may appear anywhere.
+         productdir = args.Skip(1).FirstOrDefault(arg => !arg.StartsWith("--")) ?? GetInstallDir();
          // The product name is the last segment of the install directory, e.g. "C:\Apps\Agent"
          // gives "Agent". It selects the profile module cache and gates the registry deletion.
          productname = !string.IsNullOrEmpty(productdir) ? Path.GetFileName(productdir) : null;
@@ -277,8 +277,9 @@ namespace MITEVEXCleanupExecutable
          {
             try
             {
-               RemoveCertificates();
+               // The module processes are stopped first, so they no longer hold the files.
                CleanupUserProfie();
+               RemoveCertificates();
             }
             catch (Exception ex)
             {

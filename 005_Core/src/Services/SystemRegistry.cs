@@ -117,8 +117,9 @@ namespace Core.Services
         public IRegistryKey OpenSubKey(string name)
         {
             // The subkey is opened read-only, so SetValue or CreateSubKey through the result
-            // throws UnauthorizedAccessException.
-            return new SystemRegistry(this._registrykey.OpenSubKey(name));
+            // throws UnauthorizedAccessException. A missing subkey gives null.
+            RegistryKey subkey = this._registrykey.OpenSubKey(name);
+            return subkey == null ? null : new SystemRegistry(subkey);
         }
 
         /// <summary>
