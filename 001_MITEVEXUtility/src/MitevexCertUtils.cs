@@ -5,6 +5,7 @@ using System;
 using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 
 namespace MITEVEX.Utility
 {
@@ -72,8 +73,8 @@ namespace MITEVEX.Utility
         }
 
         /// <summary>
-        /// Returns false when a valid root already exists or the openssl folder is missing, true
-        /// otherwise, even when a step failed, since RunOpenSSL and the catch below swallow errors.
+        /// Returns false when a valid root already exists, the openssl folder is missing or a step
+        /// failed, true when new certificates were made.
         /// </summary>
         private static bool EnsureCertificatesExist()
         {
@@ -139,15 +140,18 @@ namespace MITEVEX.Utility
             }
             catch (Exception ex)
             {
+                // A failed step stops the rest; certDirectory gets back its absolute path.
+                certDirectory = Path.Combine(openSSLDirectory, "cert");
                 log.LogException("Could not check certificate existence", ex);
+                return false;
             }
 
             return true;
         }
 
         /// <summary>
-        /// Errors, including a nonzero exit code, are logged and swallowed, so a failed step does
-        /// not stop the later steps.
+        /// Errors, including a nonzero exit code, are logged and rethrown, so a failed step stops
+        /// the later steps.
         /// </summary>
         private static void RunOpenSSL(String arguments)
         {
@@ -162,9 +166,8 @@ namespace MITEVEX.Utility
                 startInfo.CreateNoWindow = true;
                 startInfo.WorkingDirectory = openSSLDirectory;
                 startInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
-                // OPENSSL_CONF points the tool at the bundled config; Add throws if the variable
-                // is already in the inherited environment, and that is caught below.
-                startInfo.EnvironmentVariables.Add("OPENSSL_CONF", Path.Combine(openSSLDirectory, "openssl.cnf"));
+                // OPENSSL_CONF points the tool at the bundled config, replacing any inherited value.
+                startInfo.EnvironmentVariables["OPENSSL_CONF"] = Path.Combine(openSSLDirectory, "openssl.cnf");
                 startInfo.UseShellExecute = false;
                 process.StartInfo = startInfo;
                 process.Start();
@@ -182,6 +185,7 @@ namespace MITEVEX.Utility
             catch (Exception ex)
             {
                 log.LogException("Error occured at RunOpenSSL", ex);
+                throw;
             }
         }
 
@@ -304,8 +308,68 @@ namespace MITEVEX.Utility
 
         public static bool VerifyObmelorCertificate(string fileName)
         {
-            // Checks a signed binary against a fixed code-signing issuer and subject name.
-            return VerifyCertificate(fileName, "DigiCert SHA2 Assured ID Code Signing CA", "Draveria, Inc.");
+            // Checks the binary's own signature and hash, then its signer against a fixed
+            // code-signing issuer and subject name.
+            return IsFileSignatureValid(fileName) && VerifyCertificate(fileName, "DigiCert SHA2 Assured ID Code Signing CA", "Draveria, Inc.");
+        }
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public int cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile;
+            public IntPtr pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public int cbStruct;
+            public IntPtr pPolicyCallbackData;
+            public IntPtr pSIPClientData;
+            public int dwUIChoice;
+            public int fdwRevocationChecks;
+            public int dwUnionChoice;
+            public IntPtr pFile;
+            public int dwStateAction;
+            public IntPtr hWVTStateData;
+            public IntPtr pwszURLReference;
+            public int dwProvFlags;
+            public int dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        /// <summary>
+        /// WinVerifyTrust with the Authenticode policy checks that the file's signature covers
+        /// its present contents. No UI and, like VerifyCertificate, no revocation check. Where
+        /// wintrust.dll cannot be loaded, as off Windows, the file counts as not signed.
+        /// </summary>
+        private static bool IsFileSignatureValid(string fileName)
+        {
+            var fileInfo = new WinTrustFileInfo { cbStruct = Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = fileName };
+            IntPtr pFile = Marshal.AllocHGlobal(fileInfo.cbStruct);
+            Marshal.StructureToPtr(fileInfo, pFile, false);
+            try
+            {
+                // WTD_UI_NONE, WTD_CHOICE_FILE and WTD_REVOCATION_CHECK_NONE.
+                var trustData = new WinTrustData { cbStruct = Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile, dwProvFlags = 0x10 };
+                // WINTRUST_ACTION_GENERIC_VERIFY_V2
+                return WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref trustData) == 0;
+            }
+            catch (Exception ex)
+            {
+                log.LogException("Could not verify the file's signature", ex);
+                return false;
+            }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
+            }
         }
 
         public static void RemoveCertDir()
