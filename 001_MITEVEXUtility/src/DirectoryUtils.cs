@@ -31,7 +31,7 @@ namespace MITEVEX.Utility
         }
 
         /// <summary>
-        /// Copy errors are logged and stop the current folder without being rethrown; existing
+        /// Copy errors are logged and rethrown, so a partial copy reaches the caller; existing
         /// files are overwritten.
         /// </summary>
         public static void CopyAll(DirectoryInfo source, DirectoryInfo target)
@@ -61,6 +61,7 @@ namespace MITEVEX.Utility
             catch (Exception ex)
             {
                 log.LogException("Error occured at CopyAll()", ex);
+                throw;
             }
         }
 
@@ -163,6 +164,9 @@ namespace MITEVEX.Utility
                     updatedfileName = string.Format("{0}{1}1)", usedfileinfo.FilePath, ConstDeleteFilePattern);
                 }
 
+                // A marker file of that name left from an earlier run is no longer locked, as
+                // locked ones were renamed first, so it is deleted to make way.
+                File.Delete(updatedfileName);
                 File.Move(usedfileinfo.FilePath, updatedfileName);
                 log.Log(LogLevel.Info, string.Format("Rename in use Files: {0} is renamed to {1} as it is in use", Path.GetFileName(usedfileinfo.FilePath), Path.GetFileName(updatedfileName)));
             }

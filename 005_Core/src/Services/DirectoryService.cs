@@ -66,7 +66,7 @@ namespace Core.Services
             }
 
             // DirectoryInfo only holds the path, so a missing source fails inside CopyAll, where
-            // the error is logged rather than thrown.
+            // the error is logged and rethrown.
             DirectoryInfo sourceDirectoryInfo = new DirectoryInfo(sourceDirectory);
             DirectoryInfo targetDirectoryInfo = new DirectoryInfo(targetDirectory);
 
@@ -85,9 +85,8 @@ namespace Core.Services
         /// </param>
         public void CopyAll(DirectoryInfo source, DirectoryInfo target)
         {
-            // Recursive copy that overwrites target files. Any failure is logged and swallowed, so
-            // a partial copy returns normally. A failure at one level skips that level's remaining
-            // files and subdirectories, but a failing nested call does not stop its parent's loop.
+            // Recursive copy that overwrites target files. Any failure is logged and rethrown, so
+            // a partial copy reaches the caller of Copy.
             try
             {
                 this._logger.Log(LogLevel.Trace, "Entered Method");
@@ -114,6 +113,7 @@ namespace Core.Services
             catch (Exception ex)
             {
                 this._logger.LogException("Error occured at CopyAll()", ex);
+                throw;
             }
         }
 
@@ -268,8 +268,9 @@ namespace Core.Services
                     newfile = string.Format("{0}{1}1)", usedFileInfo.FilePath, ConstDeleteFilePattern);
                 }
 
-                // File.Move throws if the new name already exists. Nothing here catches it, so the
-                // exception reaches the caller of Copy before any file is copied.
+                // A marker file of that name left from an earlier run is no longer locked, as
+                // locked ones were renamed first, so it is deleted to make way.
+                File.Delete(newfile);
                 File.Move(usedFileInfo.FilePath, newfile);
                 this._logger.Log(LogLevel.Warning, string.Format("Rename in use Files: {0} is renamed to {1} as it is in use", Path.GetFileName(usedFileInfo.FilePath),Path.GetFileName(newfile)));
             }
