@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using CommunicationLayer;
+using Core.BootStrapper;
 using Core.Concrete;
+using Core.Engine;
 using Core.Hosting;
 using Core.Interfaces;
 using Core.Models;
@@ -150,6 +153,27 @@ namespace Tests
             Assert.Equal("2.0", File.ReadAllText(Path.Combine(moduledir, "new.txt")));
             Assert.False(Directory.Exists(tempfolder));
             Assert.False(plugin.IsPersist);
+        }
+
+        private class BareController : ModuleController
+        {
+            public BareController() : base(null, null, new EventAggregator())
+            {
+            }
+
+            public Result Send()
+            {
+                return SendEvent("ping", new Dictionary<string, string>());
+            }
+        }
+
+        [Fact]
+        public void AControllerWithoutLoggerOrCommLayerReturnsTheError()
+        {
+            using (var controller = new BareController())
+            {
+                Assert.True(controller.Send().HasError);
+            }
         }
 
         [Fact]

@@ -178,9 +178,11 @@ namespace Core.BootStrapper
                         }
                         catch (Exception e)
                         {
-                            // Runs from the constructor before SetLogger, so logger can still be
-                            // null here.
-                            logger.LogException(e);
+                            // A parent that is already gone tears the module down too. This runs
+                            // from the constructor, so logger can still be null before SetLogger.
+                            if (logger != null)
+                                logger.LogException(e);
+                            Dispose();
                         }
                     });
                 }

@@ -74,7 +74,8 @@ namespace Core.BootStrapper
             this.commLayer = commLayer;
             this.assemblyResolver = assemblyResolver;
             this.eventsubscriber = eventsubscriber;
-            this.log = log;
+            // Without a logger, the one the bootstrapper registers for the controller's type.
+            this.log = log ?? LoggerManager.GetLogger(GetType().ToString());
             this.uithread = uithread;
 
             //Subscribe GetDeviceStatus command
@@ -82,8 +83,7 @@ namespace Core.BootStrapper
 
             // The module name is the name of the base directory folder.
             modulename = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Name;
-            // This static event is never unsubscribed, so it holds a reference to the controller
-            // for the life of the process.
+            // This static event holds a reference to the controller until Dispose unsubscribes.
             SystemEvents.SessionSwitch += SystemEvents_SessionSwitch;
         }
         #endregion
@@ -146,7 +146,7 @@ namespace Core.BootStrapper
         }
         public virtual void Dispose()
         {
-
+            SystemEvents.SessionSwitch -= SystemEvents_SessionSwitch;
         }
 
         #region Device Status

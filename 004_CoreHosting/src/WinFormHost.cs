@@ -21,7 +21,8 @@ namespace Core.Hosting
         {
             try
             {
-                this.form.Close();
+                // Close runs on the form's own thread, as Windows Forms requires.
+                this.Execute(this.form.Close);
             }
             catch (Exception ex)
             {
