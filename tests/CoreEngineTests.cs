@@ -59,6 +59,25 @@ namespace Tests
 
             Assert.False(aggregator.Publish("nobody", new Dictionary<string, object>()));
         }
+
+        [Fact]
+        public void ACallbackMaySubscribeDuringPublishAndANullArgumentPassesAsNull()
+        {
+            var aggregator = new EventAggregator();
+            var received = new List<Device>();
+            Action<Device> record = device => received.Add(device);
+            aggregator.Subscribe<Device>("devicefound", device =>
+            {
+                record(device);
+                aggregator.Subscribe("devicefound", record);
+            });
+
+            Assert.True(aggregator.Publish("devicefound", new Dictionary<string, object> { { "device", null } }));
+            Assert.Equal(new Device[] { null }, received);
+
+            aggregator.Publish("devicefound", new Dictionary<string, object> { { "device", null } });
+            Assert.Equal(3, received.Count);
+        }
     }
 
     public class RuleEngineTests
@@ -70,7 +89,7 @@ namespace Tests
                 <Rule attribute=""Model"" condition=""not equal"">X1</Rule>
                 <Rule attribute=""Name"" condition=""like"">Scan</Rule>
                 <Rule attribute=""Name"" condition=""not like"">Old</Rule>
-                <Rule attribute=""Port"" condition=""in"">USB,COM</Rule>
+                <Rule attribute=""Port"" condition=""in"">USB,COM,LPT,LPT2</Rule>
                 <Rule attribute=""Port"" condition=""not in"">LPT</Rule>
               </RuleGroup>
               <Rule attribute=""Vendor"" condition=""equal"">Other</Rule>
@@ -93,15 +112,16 @@ namespace Tests
         [Fact]
         public void AndGroupNeedsEveryConditionAndOrGroupAnyBranch()
         {
-            var matching = Device("Acme", "X2", "Scanner", "USB1");
+            // "in" and "not in" take whole values: LPT2 is not LPT, and USB1 is not USB.
+            var matching = Device("Acme", "X2", "Scanner", "LPT2");
             var devices = new[]
             {
                 matching,
-                Device("Acme", "X1", "Scanner", "USB1"),
-                Device("Acme", "X2", "Printer", "USB1"),
-                Device("Acme", "X2", "Old Scanner", "USB1"),
-                Device("Acme", "X2", "Scanner", "SERIAL"),
-                Device("Acme", "X2", "Scanner", "USB-LPT"),
+                Device("Acme", "X1", "Scanner", "LPT2"),
+                Device("Acme", "X2", "Printer", "LPT2"),
+                Device("Acme", "X2", "Old Scanner", "LPT2"),
+                Device("Acme", "X2", "Scanner", "USB1"),
+                Device("Acme", "X2", "Scanner", "LPT"),
                 Device("Other", "X1", "Old", "LPT")
             };
 
@@ -210,6 +230,31 @@ namespace Tests
             service.DeleteFiles(target, "_Delete");
 
             Assert.Equal(new[] { Path.Combine(target, "a.txt") }, Directory.GetFiles(target, "*", SearchOption.AllDirectories));
+
+            // A copy that fails reaches the caller.
+            Assert.Throws<DirectoryNotFoundException>(() => service.Copy(Path.Combine(source, "missing"), target));
+            Assert.Throws<DirectoryNotFoundException>(() => DirectoryUtils.Copy(Path.Combine(source, "missing"), target));
+        }
+
+        [Fact]
+        public void ALockedFileIsRenamedOverAMarkerLeftFromAnEarlierRun()
+        {
+            string source = TestPaths.NewTempDir();
+            File.WriteAllText(Path.Combine(source, "a.dll"), "new");
+            foreach (Action<string, string> copy in new Action<string, string>[] { (from, to) => new DirectoryService().Copy(from, to, true), (from, to) => DirectoryUtils.Copy(from, to, true) })
+            {
+                string target = TestPaths.NewTempDir();
+                File.WriteAllText(Path.Combine(target, "a.dll"), "in use");
+                File.WriteAllText(Path.Combine(target, "a.dll_Delete(1)"), "left over");
+
+                using (new FileStream(Path.Combine(target, "a.dll"), FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Delete))
+                {
+                    copy(source, target);
+                }
+
+                Assert.Equal("new", File.ReadAllText(Path.Combine(target, "a.dll")));
+                Assert.Equal("in use", File.ReadAllText(Path.Combine(target, "a.dll_Delete(1)")));
+            }
         }
     }
 }

@@ -52,14 +52,12 @@ namespace Core.Engine
                     Directory.Delete(path, true);
                 }
 
-                if (objlocker.ContainsKey(messageid))
+                // The table of locks is only read or changed under objidentifierlocker.
+                lock (objidentifierlocker)
                 {
-                    lock (objidentifierlocker)
+                    if (objlocker.ContainsKey(messageid))
                     {
-                        if (objlocker.ContainsKey(messageid))
-                        {
-                            objlocker.Remove(messageid);
-                        }
+                        objlocker.Remove(messageid);
                     }
                 }
             }
@@ -117,18 +115,18 @@ namespace Core.Engine
                         Directory.CreateDirectory(chunkpath);
                     }
 
-                    if (!objlocker.ContainsKey(msgidguid))
+                    object msglocker;
+                    lock (objidentifierlocker)
                     {
-                        lock (objidentifierlocker)
+                        if (!objlocker.ContainsKey(msgidguid))
                         {
-                            if (!objlocker.ContainsKey(msgidguid))
-                            {
-                                objlocker.Add(msgidguid, new object());
-                            }
+                            objlocker.Add(msgidguid, new object());
                         }
+
+                        msglocker = objlocker[msgidguid];
                     }
 
-                    lock (objlocker[msgidguid])
+                    lock (msglocker)
                     {
                         string chunkpktpath = Path.Combine(chunkpath, chunkinfo.ChunkNumber.ToString());
 

@@ -21,14 +21,12 @@ namespace Core.Engine
         /// <param name="value">Configuration value</param>
         public void AddKey(string key, T value)
         {
-            if (!configurations.ContainsKey(key))
+            // The dictionary is only read or changed under the lock.
+            lock (objLocker)
             {
-                lock (objLocker)
+                if (!configurations.ContainsKey(key))
                 {
-                    if (!configurations.ContainsKey(key))
-                    {
-                        configurations.Add(key, value);
-                    }
+                    configurations.Add(key, value);
                 }
             }
         }
@@ -40,13 +38,16 @@ namespace Core.Engine
         /// <returns>Configuration value, it will return default value if not found</returns>
         public T Fetch(string key)
         {
-            if (configurations.ContainsKey(key))
+            lock (objLocker)
             {
-                return configurations[key];
-            }
-            else
-            {
-                return default(T);
+                if (configurations.ContainsKey(key))
+                {
+                    return configurations[key];
+                }
+                else
+                {
+                    return default(T);
+                }
             }
         }
     }

@@ -203,10 +203,17 @@ namespace Core.Engine
         public bool Publish(string eventname, Dictionary<string, object> args)
         {
             bool isexists = false;
-            if (callbacks.ContainsKey(eventname))
+            // A copy taken under the lock, so callbacks may subscribe or unsubscribe meanwhile.
+            List<Callbackinfo> eventcallbacks;
+            lock (objLocker)
+            {
+                eventcallbacks = callbacks.ContainsKey(eventname) ? callbacks[eventname].ToList() : null;
+            }
+
+            if (eventcallbacks != null)
             {
                 // Perform all the existing callbacks
-                foreach (Callbackinfo cinfo in callbacks[eventname])
+                foreach (Callbackinfo cinfo in eventcallbacks)
                 {
                     ParameterInfo[] parameterinfos = cinfo.Method.GetParameters();
 
@@ -226,7 +233,7 @@ namespace Core.Engine
                         {
                             string strparam = parameter.Name;
                             // If data is json, we need to get object and set the value to contained parameter
-                            if(args[strparam].GetType()== typeof(JObject))
+                            if(args[strparam] != null && args[strparam].GetType()== typeof(JObject))
                             {
                                 return GetObject(args[strparam] as JObject, parameter.ParameterType);
                             }

@@ -270,7 +270,7 @@ namespace Core.Engine
         }
 
         /// <summary>
-        /// Evaluate will checks whether leaf node value is subset with of values in LeafNode or not
+        /// Evaluate will checks whether leaf node value is one of the values in LeafNode or not
         /// </summary>
         /// <param name="datasets">Data to be evaluated</param>
         /// <returns>Returns true/false</returns>
@@ -279,7 +279,7 @@ namespace Core.Engine
             if (!string.IsNullOrEmpty(this.name) && datasets != null && datasets.ContainsKey(this.name) && datasets[this.name] != null && value != null)
             {
                 string strattributevalue = datasets[this.name].ToString();
-                return value.Any(val => val != null && strattributevalue.Contains(val));
+                return value.Any(val => val != null && strattributevalue.Equals(val));
             }
             return false;
         }
@@ -314,7 +314,7 @@ namespace Core.Engine
         }
 
         /// <summary>
-        /// Evaluate will checks whether leaf node value is subset with of values in LeafNode or not
+        /// Evaluate will checks whether leaf node value is one of the values in LeafNode or not
         /// </summary>
         /// <param name="datasets">Data to be evaluated</param>
         /// <returns>Returns true/false</returns>
@@ -323,7 +323,7 @@ namespace Core.Engine
             if (!string.IsNullOrEmpty(this.name) && datasets != null && datasets.ContainsKey(this.name) && datasets[this.name] != null && value != null)
             {
                 string strattributevalue = datasets[this.name].ToString();
-                return !value.Any(val => val != null && strattributevalue.Contains(val));
+                return !value.Any(val => val != null && strattributevalue.Equals(val));
             }
             return false;
         }
@@ -394,7 +394,7 @@ namespace Core.Engine
                 selectfields.Clear(); // clears existng selection fields
                 if (xe.Attribute("fields") != null && !string.IsNullOrEmpty(xe.Attribute("fields").Value))
                 {
-                    selectfields.AddRange(xe.Attribute("fields").Value.Split(',')); // Adds new selection fields
+                    selectfields.AddRange(xe.Attribute("fields").Value.Split(',').Select(field => field.Trim())); // Adds new selection fields
                 }
                 xe = xe.Descendants().FirstOrDefault();  // Remove select tag
             }

@@ -15,14 +15,12 @@ namespace Core.Engine
         /// <param name="instance">Service object</param>
         public static void RegisterInstance<T>(T instance)
         {
-            if (!instances.ContainsKey(typeof(T)))
+            // The dictionary is only read or changed under the lock.
+            lock (objlocker)
             {
-                lock (objlocker)
+                if (!instances.ContainsKey(typeof(T)))
                 {
-                    if (!instances.ContainsKey(typeof(T)))
-                    {
-                        instances.Add(typeof(T), instance);
-                    }
+                    instances.Add(typeof(T), instance);
                 }
             }
         }
@@ -34,9 +32,12 @@ namespace Core.Engine
         /// <returns>Instance of the class which was registered</returns>
         public static T GetInstance<T>()
         {
-            if (instances.ContainsKey(typeof(T)))
+            lock (objlocker)
             {
-                return (T)instances[(typeof(T))];
+                if (instances.ContainsKey(typeof(T)))
+                {
+                    return (T)instances[(typeof(T))];
+                }
             }
             return default(T);
         }
