@@ -86,8 +86,8 @@ namespace Core.Concrete
         bool ispersist;
 
         /// <summary>
-        /// The Connected and NotConnected values reported by the module decide GetDeviceStatus.
-        /// NotKnown falls back to the last status the module returned.
+        /// NotConnected decides GetDeviceStatus. Connected and NotKnown fall back to the last
+        /// status the module returned, which it works out from this value.
         /// </summary>
         DeviceConnectStatus isdeviceconnected = DeviceConnectStatus.NotKnown;
 
@@ -286,11 +286,15 @@ namespace Core.Concrete
         /// </summary>
         public void UpdateModule()
         {
-            if (!IsPersist)
+            // Under objLocker, so the idle timer cannot destroy the instance meanwhile.
+            lock (objLocker)
             {
-               return;
+                if (!IsPersist)
+                {
+                   return;
+                }
+                UpdateModuleInfo();
             }
-            UpdateModuleInfo();
         }
 
         /// <summary>

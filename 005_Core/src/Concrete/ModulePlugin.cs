@@ -88,31 +88,32 @@ namespace Core.Concrete
             {
                 throw new Exception("Module not found : " + modulename);
             }
-            // The file is held open with read-only sharing while the certificate is checked, so it
-            // cannot be replaced during the check.
+            // The file is held open with read-only sharing while the certificate is checked and
+            // the assembly is loaded, so it cannot be replaced between the two.
             using (FileStream isMachined = File.Open(Modulelibpath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 if (!certificateService.VerifyAthenaCertificate(Modulelibpath))
                 {
                     throw new Exception(string.Format("Module file {0} is unsigned or is corrupted", Modulelibpath));
                 }
+
+                //Delete pending delete files from the previous run
+                directoryService.DeleteFiles(moduledir, "_Delete");
+
+                // Each module runs in its own domain, named after the module. AssemblyResolveHandler
+                // uses that name to find the probe list.
+                appdomain = AppDomain.CreateDomain(modulename, null, new AppDomainSetup
+                {
+                    ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
+                    PrivateBinPath = moduledir,
+                });
+
+                appdomain.AssemblyResolve += AssemblyResolveHandler;
+                appdomain.UnhandledException += appdomain_UnhandledException;
+
+                loader = CreateLoader();
+                apolomain = loader.CreateInstance(Path.Combine(moduledir, modulename + ".dll"), "Apollo.Main");
             }
-            //Delete pending delete files from the previous run
-            directoryService.DeleteFiles(moduledir, "_Delete");
-
-            // Each module runs in its own domain, named after the module. AssemblyResolveHandler
-            // uses that name to find the probe list.
-            appdomain = AppDomain.CreateDomain(modulename, null, new AppDomainSetup
-            {
-                ApplicationBase = AppDomain.CurrentDomain.SetupInformation.ApplicationBase,
-                PrivateBinPath = moduledir,
-            });
-
-            appdomain.AssemblyResolve += AssemblyResolveHandler;
-            appdomain.UnhandledException += appdomain_UnhandledException;
-
-            loader = CreateLoader();
-            apolomain = loader.CreateInstance(Path.Combine(moduledir, modulename + ".dll"), "Apollo.Main");
 
             var _apolomain = apolomain as ApolloModule;
             if (_apolomain != null)
@@ -156,11 +157,19 @@ namespace Core.Concrete
         {
             if (appdomain != null)
             {
-                // The module gets a "Destroy" call before the domain is unloaded. If unloading
-                // fails, the module is marked faulty, but its references are still cleared.
-                if (loader != null && apolomain != null)
-                {//Destroy
-                    loader.CallInternalOnObject("Destroy", null, apolomain);
+                // The module gets a "Destroy" call before the domain is unloaded. If that call
+                // fails, the domain is still unloaded; if unloading fails, the module is marked
+                // faulty, but its references are still cleared.
+                try
+                {
+                    if (loader != null && apolomain != null)
+                    {//Destroy
+                        loader.CallInternalOnObject("Destroy", null, apolomain);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    log.LogException(ex);
                 }
                 appdomain.AssemblyResolve -= AssemblyResolveHandler;
                 appdomain.UnhandledException -= appdomain_UnhandledException;
@@ -243,6 +252,9 @@ namespace Core.Concrete
             }, (ex) =>
             {
                 log.LogException(ex);
+                // The caller still gets an answer, with the error as its data.
+                info.SetError(ex.Message);
+                OnSendResponseAsync(info);
             });
         }
 
