@@ -155,8 +155,9 @@ namespace MITEVEX.Utility
             try
             {
                 var tcpTable = GetAllTcpConnections();
-                // The first matching row wins, whether listening or connected.
-                var tcpTableWherePort = tcpTable.Where(row => row.LocalPort == port);
+                // The first matching row wins, whether listening or connected; rows of closed
+                // connections in time-wait belong to no process and show 0.
+                var tcpTableWherePort = tcpTable.Where(row => row.LocalPort == port && row.owningPid != 0);
 
                 if (tcpTableWherePort.Count() > 0)
                 {
@@ -225,7 +226,7 @@ namespace MITEVEX.Utility
                                 // colons.
                                 string localPortValue = localPortDetail.Split(':')[1];
                                 bool isPortValid = Convert.ToInt32(localPortValue) == port ? true : false;
-                                if (isPortValid)
+                                if (isPortValid && Convert.ToInt32(tokens[5]) != 0)
                                 {
                                     return Convert.ToInt32(tokens[5]);
                                 }

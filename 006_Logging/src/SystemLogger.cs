@@ -147,7 +147,7 @@ namespace Logging
                         {
                             var nameValueCollection = GetNameValueCollectionSection("logsettings", Path.Combine(binpath, filename));
                             string locallogpath = "";
-                            if (nameValueCollection != null)
+                            if (nameValueCollection != null && nameValueCollection["locallogpath"] != null)
                             {
                                 locallogpath = nameValueCollection["locallogpath"];
                                 // A "locallogpath" value in the "logsettings" section moves the
@@ -209,13 +209,21 @@ namespace Logging
 
                 filename = LoggerManager.TempLogFilePath;
 
-                // When Logging.xml is present, it is transformed again on every startup without
-                // taking the mutex.
+                // When Logging.xml is present, it is transformed again on every startup, under
+                // the mutex like the first creation below.
                 if (File.Exists(logSrcXmlPath))
                 {
-                    var transform = new XslCompiledTransform();
-                    transform.Load(logTranformationPath);
-                    transform.Transform(logSrcXmlPath, filename);
+                    mutex.WaitOne();
+                    try
+                    {
+                        var transform = new XslCompiledTransform();
+                        transform.Load(logTranformationPath);
+                        transform.Transform(logSrcXmlPath, filename);
+                    }
+                    finally
+                    {
+                        mutex.ReleaseMutex();
+                    }
                 }
                 else if (!File.Exists(filename))
                 {
