@@ -53,12 +53,12 @@ namespace Core.BootStrapper
             _components = components ?? new List<IRegisterComponent>();
 
             //Monitor the parent process when its id is passed as argument
-            string[] strings = Environment.GetCommandLineArgs();
-            if (strings != null && strings.Length > 1)
+            string[] args = Environment.GetCommandLineArgs();
+            if (args != null && args.Length > 1)
             {
                 // The first command-line argument is taken as the parent process id; a non-numeric
                 // value disables monitoring.
-                MonitorParentProcessRunning(Environment.GetCommandLineArgs()[1]);
+                MonitorParentProcessRunning(args[1]);
             }
         }
         protected void SetLogger()

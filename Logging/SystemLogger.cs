@@ -198,13 +198,13 @@ namespace Logging
                 var logSrcXmlPath = Path.Combine(string.IsNullOrEmpty(AppDomain.CurrentDomain.RelativeSearchPath) ? AppDomain.CurrentDomain.BaseDirectory : AppDomain.CurrentDomain.RelativeSearchPath, "Logging.xml");
                 // A SchemaFilePath set on LoggerManager is used only if that file exists.
                 // Otherwise Logging.xsl next to the process executable is used.
-                var logTranformationPath = !string.IsNullOrEmpty(LoggerManager.SchemaFilePath) && File.Exists(LoggerManager.SchemaFilePath)
+                var logTransformationPath = !string.IsNullOrEmpty(LoggerManager.SchemaFilePath) && File.Exists(LoggerManager.SchemaFilePath)
                                    ? LoggerManager.SchemaFilePath
                                    : Path.Combine(Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName), "Logging.xsl");
 
                 // Without a stylesheet, null is returned and log4net falls back to default
                 // configuration.
-                if (!File.Exists(logTranformationPath))
+                if (!File.Exists(logTransformationPath))
                     return null;
 
                 filename = LoggerManager.TempLogFilePath;
@@ -217,7 +217,7 @@ namespace Logging
                     try
                     {
                         var transform = new XslCompiledTransform();
-                        transform.Load(logTranformationPath);
+                        transform.Load(logTransformationPath);
                         transform.Transform(logSrcXmlPath, filename);
                     }
                     finally
@@ -236,8 +236,8 @@ namespace Logging
                         if (!File.Exists(filename))
                         {
                             var transform = new XslCompiledTransform();
-                            transform.Load(logTranformationPath);
-                            transform.Transform(logTranformationPath, filename);
+                            transform.Load(logTransformationPath);
+                            transform.Transform(logTransformationPath, filename);
                         }
                     }
                     catch (Exception)

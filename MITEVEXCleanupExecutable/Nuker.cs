@@ -59,7 +59,7 @@ namespace MITEVEXCleanupExecutable
          }
       }
 
-      static void CleanupUserProfie()
+      static void CleanupUserProfile()
       {
          try
          {
@@ -100,7 +100,7 @@ namespace MITEVEXCleanupExecutable
       static void RemoveCertificates()
       {
          // This method has no catch of its own. A failure here ends the certificate block in Main,
-         // after CleanupUserProfie has run.
+         // after CleanupUserProfile has run.
          if (!string.IsNullOrEmpty(productdir))
          {
             string openssldirectory = Path.Combine(new[] { productdir, "WindowsService", "openssl", "cert" });
@@ -154,17 +154,17 @@ namespace MITEVEXCleanupExecutable
 
             const string KEY_NAME = @"SOFTWARE\ObmelorHealth\obmelorNetDeviceManager\InstallerState";
 
-            bool isadm = false;
+            bool isproductkey = false;
             using (var regkey = Registry.LocalMachine.OpenSubKey(KEY_NAME))
             {
                // The key is deleted only when its InstallDir contains this product name, so a key
                // that points at a different install is left alone.
-               isadm = regkey != null &&
+               isproductkey = regkey != null &&
                   regkey.GetValue("InstallDir") != null &&
                   regkey.GetValue("InstallDir").ToString().Contains(productname);
             }
 
-            if (isadm)
+            if (isproductkey)
             {
                Registry.LocalMachine.DeleteSubKey(KEY_NAME, throwOnMissingSubKey: false);
             }
@@ -278,7 +278,7 @@ namespace MITEVEXCleanupExecutable
             try
             {
                // The module processes are stopped first, so they no longer hold the files.
-               CleanupUserProfie();
+               CleanupUserProfile();
                RemoveCertificates();
             }
             catch (Exception ex)

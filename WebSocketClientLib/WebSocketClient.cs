@@ -92,11 +92,11 @@ namespace WebSocketClientLib
                 }
 
                 var eventname = result.EventName.ToLower();
-                Action<Result<JObject>> Action = null;
+                Action<Result<JObject>> action = null;
 
-                subscriptions.TryGetValue(eventname, out Action);
+                subscriptions.TryGetValue(eventname, out action);
 
-                if (Action == null)
+                if (action == null)
                 {
                     logger.Log(LogLevel.Warning, string.Format("Event name : {0} is not subscribed ignoring event", eventname));
                     return;
@@ -119,7 +119,7 @@ namespace WebSocketClientLib
                         response["ClientGuid"] = result.ClientGuid;
                     }
 
-                    Action(new Result<JObject>() { Data = response });
+                    action(new Result<JObject>() { Data = response });
                 }
 
             }

@@ -17,7 +17,7 @@ namespace Core.Concrete
     {
         private AppDomain appdomain;
         private Loader loader;
-        private object apolomain;
+        private object apolloMain;
 
         private readonly IChunkDataHandler chunkDataHandler;
 
@@ -90,7 +90,7 @@ namespace Core.Concrete
             }
             // The file is held open with read-only sharing while the certificate is checked and
             // the assembly is loaded, so it cannot be replaced between the two.
-            using (FileStream isMachined = File.Open(Modulelibpath, FileMode.Open, FileAccess.Read, FileShare.Read))
+            using (FileStream moduleFile = File.Open(Modulelibpath, FileMode.Open, FileAccess.Read, FileShare.Read))
             {
                 if (!certificateService.VerifyAthenaCertificate(Modulelibpath))
                 {
@@ -112,19 +112,19 @@ namespace Core.Concrete
                 appdomain.UnhandledException += appdomain_UnhandledException;
 
                 loader = CreateLoader();
-                apolomain = loader.CreateInstance(Path.Combine(moduledir, modulename + ".dll"), "Apollo.Main");
+                apolloMain = loader.CreateInstance(Path.Combine(moduledir, modulename + ".dll"), "Apollo.Main");
             }
 
-            var _apolomain = apolomain as ApolloModule;
-            if (_apolomain != null)
+            var apolloModule = apolloMain as ApolloModule;
+            if (apolloModule != null)
             {
-                _apolomain.SetListner(new SendEventListener(this.OnSendResponseAsync));
+                apolloModule.SetListner(new SendEventListener(this.OnSendResponseAsync));
             }
 
             // The instance must exist and have its listener set before "Instantiate" is called.
             // Otherwise responses sent during startup would be lost.
-            loader.CallInternalOnObject("Instantiate", null, apolomain);
-            apolomain.GetType();
+            loader.CallInternalOnObject("Instantiate", null, apolloMain);
+            apolloMain.GetType();
 
             IsPersist = true;
             //Load complete;
@@ -162,9 +162,9 @@ namespace Core.Concrete
                 // faulty, but its references are still cleared.
                 try
                 {
-                    if (loader != null && apolomain != null)
+                    if (loader != null && apolloMain != null)
                     {//Destroy
-                        loader.CallInternalOnObject("Destroy", null, apolomain);
+                        loader.CallInternalOnObject("Destroy", null, apolloMain);
                     }
                 }
                 catch (Exception ex)
@@ -185,7 +185,7 @@ namespace Core.Concrete
                 }
                 appdomain = null;
                 loader = null;
-                apolomain = null;
+                apolloMain = null;
                 lastused = null;
                 IsPersist = false;
             }
@@ -200,7 +200,7 @@ namespace Core.Concrete
         }
 
         bool reloadModule;
-        string reloadmodulesuppoted;
+        string reloadmodulesupported;
 
         /// <summary>
         /// Only records a reload request. Reloading happens after a request finishes and only if
@@ -208,7 +208,7 @@ namespace Core.Concrete
         /// </summary>
         public override void Reload()
         {
-            if (!reloadModule && reloadmodulesuppoted == "1")
+            if (!reloadModule && reloadmodulesupported == "1")
             {
                 lock (objLocker)
                 {
@@ -239,7 +239,7 @@ namespace Core.Concrete
             // and its response copies the attributes of the original info.
             chunkDataHandler.AggregateChunk(info, (inputinfo) =>
             {                            
-                var response = loader.CallInternalOnObject(inputinfo.Attributes.Get("ActionName"),inputinfo.GetData(), apolomain);
+                var response = loader.CallInternalOnObject(inputinfo.Attributes.Get("ActionName"),inputinfo.GetData(), apolloMain);
 
                 ModuleInfo responsedata = new ModuleInfo();
                 foreach (string key in info.Attributes.GetKeys())
@@ -306,7 +306,7 @@ namespace Core.Concrete
                 // domain is gone, the module is recreated before it is queried.
                 try
                 {
-                   apolomain.GetType();
+                   apolloMain.GetType();
                 }
                 catch (Exception ex) {
                     log.LogException(ex);
@@ -314,13 +314,13 @@ namespace Core.Concrete
                     DestroyModule();
                     CreateModule();
                 }
-                isModuleDeviceConnected = loader.GetData<string>("FetchDeviceStatus", apolomain, new object[0]);
+                isModuleDeviceConnected = loader.GetData<string>("FetchDeviceStatus", apolloMain, new object[0]);
                 moduledevicestatus = isModuleDeviceConnected == "1";
 
                 // The reload-support flag is read only once. Later reloads reuse the cached value.
-                if (string.IsNullOrEmpty(reloadmodulesuppoted))
+                if (string.IsNullOrEmpty(reloadmodulesupported))
                 {
-                    reloadmodulesuppoted = loader.GetData<string>("IsReloadModuleSupported", apolomain, new object[0]);
+                    reloadmodulesupported = loader.GetData<string>("IsReloadModuleSupported", apolloMain, new object[0]);
                 }
 
             }

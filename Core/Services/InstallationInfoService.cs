@@ -16,7 +16,7 @@ namespace Core.Services
         /// <summary>
         /// Uninstall registry key holding the installed products
         /// </summary>
-        private const string InstallLocaltionRegistryKey = @"Computer\HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+        private const string InstallLocationRegistryKey = @"Computer\HKEY_LOCAL_MACHINE\SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         
         /// <summary>
         /// Installer state key
@@ -101,7 +101,7 @@ namespace Core.Services
                 productName = string.IsNullOrEmpty(productName) ? "elneLix Device Manager" : productName;
                 // The path keeps the "Computer\HKEY_LOCAL_MACHINE\..." form and is handed to the
                 // factory unchanged. A null key means nothing is found.
-                using (IRegistryKey installationkey = this.registryFactory.Create(InstallLocaltionRegistryKey))
+                using (IRegistryKey installationkey = this.registryFactory.Create(InstallLocationRegistryKey))
                 {
                     if (installationkey != null)
                     {
