@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using log4net.Core;
 using log4net.Layout.Pattern;
-using log4net.Util;
 
 namespace Logging
 {
@@ -46,11 +45,11 @@ namespace Logging
         {
             // check if currentmethodname and apiname are set in logging event
             // else get & use it respectively
-            var methodName = ((ReadOnlyPropertiesDictionary) loggingEvent.Properties)["currentmethodname"] ??
+            var methodName = loggingEvent.Properties["currentmethodname"] ??
                              LogUtils.GetCurrentMethodName(loggingEvent);
             // Event properties "currentmethodname" and "apiName" override the computed values, so
             // callers can set either one without the stack walk.
-            var apiName = ((ReadOnlyPropertiesDictionary) loggingEvent.Properties)["apiName"] ?? LogUtils.GetApiName(loggingEvent);
+            var apiName = loggingEvent.Properties["apiName"] ?? LogUtils.GetApiName(loggingEvent);
             
             // For example, "Save Instantiate" when the method is Save and a constructor frame
             // matched.

@@ -161,7 +161,7 @@ namespace MITEVEX.Utility
 
                 if (tcpTableWherePort.Count() > 0)
                 {
-                    pid = (int)tcpTableWherePort.First().owningPid;
+                    pid = tcpTableWherePort.First().owningPid;
                 }
 
                 log.Log(LogLevel.Trace, "Exited Method");
@@ -203,11 +203,10 @@ namespace MITEVEX.Utility
                     string content = stdOutput.ReadToEnd() + stdError.ReadToEnd();
                     p.WaitForExit();
                     int exitCode = p.ExitCode;
-                    string exitStatus = exitCode.ToString();
 
-                    if (exitStatus != "0")
+                    if (exitCode != 0)
                     {
-                        log.Log(LogLevel.Trace,String.Format("Could not run netstat status = {0}", exitStatus));
+                        log.Log(LogLevel.Trace,String.Format("Could not run netstat status = {0}", exitCode));
                         return -1;
                     }
 
@@ -225,7 +224,7 @@ namespace MITEVEX.Utility
                                 // Only IPv4 "addr:port" splits this way; IPv6 entries have several
                                 // colons.
                                 string localPortValue = localPortDetail.Split(':')[1];
-                                bool isPortValid = Convert.ToInt32(localPortValue) == port ? true : false;
+                                bool isPortValid = Convert.ToInt32(localPortValue) == port;
                                 if (isPortValid && Convert.ToInt32(tokens[5]) != 0)
                                 {
                                     return Convert.ToInt32(tokens[5]);

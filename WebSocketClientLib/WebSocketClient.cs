@@ -161,7 +161,7 @@ namespace WebSocketClientLib
                     {
                         Data = new CloseReason()
                         {
-                            Code = (int)wse.Code,
+                            Code = wse.Code,
                             Reason = wse.Reason
                         }
                     }

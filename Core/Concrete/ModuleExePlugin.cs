@@ -113,11 +113,10 @@ namespace Core.Concrete
                         bool isModuleVisible = false;
                         DeviceConnectStatus moduleConnectStatus = DeviceConnectStatus.NotKnown;
                         ModuleInstanceMode instanceMode = ModuleInstanceMode.OnDemand;
-                        Dictionary<string, string> result = attributedata;
                         Dictionary<string, string> moduleAttributes = new Dictionary<string, string>();
-                        if (result.ContainsKey("data"))
+                        if (attributedata.ContainsKey("data"))
                         {
-                            moduleAttributes = JsonConvert.DeserializeObject<Dictionary<string, string>>(result["data"]);
+                            moduleAttributes = JsonConvert.DeserializeObject<Dictionary<string, string>>(attributedata["data"]);
                         }
                         // Trigger messages without a ModuleName are ignored. Attributes that fail
                         // to parse keep their defaults: not visible, NotKnown and OnDemand.

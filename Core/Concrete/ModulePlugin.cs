@@ -135,12 +135,6 @@ namespace Core.Concrete
         {
             try
             {
-                AppDomain appdomain = sender as AppDomain;
-                string ModuleName = "";
-                if (appdomain != null && !string.IsNullOrEmpty(appdomain.FriendlyName))
-                {
-                    ModuleName = appdomain.FriendlyName;
-                }
                 Exception exception = e != null ? e.ExceptionObject as Exception : null;
                 if (exception != null)
                 {

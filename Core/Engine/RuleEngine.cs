@@ -191,7 +191,7 @@ namespace Core.Engine
             if (!string.IsNullOrEmpty(name) && datasets != null && datasets.ContainsKey(this.name))
             {
                 T attributevalue = datasets[this.name];
-                return value != null && attributevalue != null && attributevalue.ToString().Contains(this.value.ToString());
+                return value != null && attributevalue != null && attributevalue.ToString().Contains(this.value);
             }
             return false;
         }
@@ -235,7 +235,7 @@ namespace Core.Engine
             if (!string.IsNullOrEmpty(name) && datasets != null && datasets.ContainsKey(this.name))
             {
                 T attributevalue = datasets[this.name];
-                return value != null && attributevalue != null && !attributevalue.ToString().Contains(this.value.ToString());
+                return value != null && attributevalue != null && !attributevalue.ToString().Contains(this.value);
             }
             return false;
         }
@@ -429,7 +429,7 @@ namespace Core.Engine
             if (string.Compare(xelement.Name.LocalName, "RuleGroup", true) == 0)
             {
                 // Create Operator Rule
-                rule = (xelement.Attribute("type") != null && xelement.Attribute("type").Value != null && xelement.Attribute("type").Value.ToLower() == "or") ? (IRule<T>)new OrRule<T>() : (IRule<T>)new AndRule<T>();
+                rule = (xelement.Attribute("type") != null && xelement.Attribute("type").Value != null && xelement.Attribute("type").Value.ToLower() == "or") ? (IRule<T>)new OrRule<T>() : new AndRule<T>();
 
                 // Add all the rules recursively
                 foreach (XElement element in xelement.Elements())

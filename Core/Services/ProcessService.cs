@@ -12,7 +12,7 @@ namespace Core.Services
 
     using Core.Interfaces;
 
-    using global::Core.Models;
+    using Core.Models;
 
     using Logging;
 

@@ -33,10 +33,10 @@ namespace Core.Services
             // The registry and web client factories are bound to the real system implementations
             // used by the services below.
             container.RegisterType<IRegistryFactory,
-                global::Core.Concrete.SystemRegistryFactory>();
+                Core.Concrete.SystemRegistryFactory>();
 
             container.RegisterType<IWebClientFactory,
-                global::Core.Concrete.SystemWebClientFactory>();
+                Core.Concrete.SystemWebClientFactory>();
 
             container.RegisterType<IFileDownLoadService, FileDownloadService>();
             container.RegisterType<IRegistryService, RegistryService>();
