@@ -124,7 +124,7 @@ namespace Logging
                     // Each inner exception's frames go in front of the outer ones, so the
                     // innermost exception's frames end up first in the list.
                     // An exception that was never thrown has no frames; GetFrames then gives null.
-                    allframes.InsertRange(0, innerFrames ?? new StackFrame[0]); // insert allframes at psotion 0, so that the outermost exception comes first in the stack
+                    allframes.InsertRange(0, innerFrames ?? new StackFrame[0]);
                     exception = exception.InnerException;
                 }
                 return allframes;

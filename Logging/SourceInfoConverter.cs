@@ -33,7 +33,7 @@ namespace Logging
                 while (exception != null)
                 {
                     var innerFrames = new StackTrace(exception, false).GetFrames();
-                    allframes.InsertRange(0, innerFrames); // insert allframes at psotion 0, so that the outermost exception comes first in the stack
+                    allframes.InsertRange(0, innerFrames); // at position 0, so that the innermost exception comes first in the stack
                     exception = exception.InnerException;
                 }
                 return allframes;

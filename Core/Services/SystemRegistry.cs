@@ -22,9 +22,8 @@ namespace Core.Services
         /// </param>
         public SystemRegistry(RegistryKey registrykey)
         {
-            // The wrapped key may be null. OpenSubKey below wraps whatever RegistryKey returns, so
-            // a missing subkey shows up as a NullReferenceException on the first member call
-            // rather than as a null return.
+            // The wrapped key may be null; a member call then throws NullReferenceException.
+            // OpenSubKey below gives null for a missing subkey instead of wrapping it.
             this._registrykey = registrykey;
         }
 
